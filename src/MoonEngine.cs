@@ -132,8 +132,7 @@ namespace Moon_Engine_2D
         }
 
         /// <summary>
-        /// Returns the count after adding, so the first sprite loaded returns 1 while it sits at
-        /// list index 0; drawSprite and drawHUD index the list directly.
+        /// Returns the list index of the new sprite, the id that drawSprite and drawHUD index by.
         /// </summary>
         public int loadSprite(string path)
         {
@@ -142,11 +141,10 @@ namespace Moon_Engine_2D
             // self.
             lua.GetFunction("GM.OnloadSprite").Call(lua["GM"], path.ToString());
 
-            return sprites.Count;
+            return sprites.Count - 1;
         }
         /// <summary>
-        /// Returns the count after adding, so the first sound returns 1 and its instance is at
-        /// sfxi[0].
+        /// Returns the list index of the new sound, the id that playSound and stopSound index by.
         /// </summary>
         public int loadSound(string path)
         {
@@ -154,9 +152,9 @@ namespace Moon_Engine_2D
             // sfxi stays index-aligned with sfx: each loaded sound gets exactly one reusable
             // instance at the same position.
             sfxi.Add(sfx[sfx.Count - 1].CreateInstance());
-            lua.GetFunction("GM.OnloadSound").Call(lua["GM"], path.ToString(), sfx.Count);
+            lua.GetFunction("GM.OnloadSound").Call(lua["GM"], path.ToString(), sfx.Count - 1);
 
-            return sfx.Count;
+            return sfx.Count - 1;
         }
         public string SetWindowTitle(string ftw)
         {

@@ -1,5 +1,8 @@
 using System;
 using System.IO;
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Audio;
+using Microsoft.Xna.Framework.Graphics;
 using Moon_Engine_2D;
 using Xunit;
 
@@ -36,5 +39,45 @@ public class GameTests
     {
         using var game = Start("include('gamedata/extra') seen = fromExtra .. '!'", "fromExtra = 'extra ran'");
         Assert.Equal("extra ran!", game.lua["seen"]);
+    }
+
+    [Fact]
+    public void SpritesDrawAndClearByTheIdsThatLoadSpriteGave()
+    {
+        using var game = Start(@"log = ''
+            function GM:OnloadSprite(path) log = log .. path .. ' ' end
+            function GM:OnDraw() log = log .. 'draw ' end
+            function GM:OnDrawHUD() log = log .. 'hud ' end
+            function GM:OnSpriteRotate(theta) angle = theta end
+            function GM:OnLoad() a = loadSprite('sprite') b = loadSprite('sprite') end
+            function GM:OnCls() Cls() drawHUD(50, 50, b, 0) drawSprite(100, 100, a, 7) end");
+        Assert.Equal("sprite sprite hud draw ", game.lua["log"]);
+        Assert.Equal(0.717, Convert.ToDouble(game.lua["angle"]), 3);
+
+        using var target = new RenderTarget2D(game.GraphicsDevice, 200, 200);
+        game.GraphicsDevice.SetRenderTarget(target);
+        game.lua.DoString("Cls() drawSprite(100, 100, b, 0)");
+        game.GraphicsDevice.SetRenderTarget(null);
+        var pixels = new Color[200 * 200];
+        target.GetData(pixels);
+        Assert.Equal(Color.White, pixels[100 * 200 + 100]);
+        Assert.Equal(Color.Black, pixels[150 * 200 + 150]);
+    }
+
+    [Fact]
+    public void SoundsPlayLoopedAndStopByTheIdsThatLoadSoundGave()
+    {
+        using var game = Start(@"log = ''
+            function GM:OnloadSound(path, id) log = log .. path .. id .. ' ' end
+            function GM:OnPlaySound() log = log .. 'play ' end
+            function GM:OnStopSound() log = log .. 'stop ' end
+            function GM:OnLoad() a = loadSound('sound') b = loadSound('sound') playSound(b, true) end");
+        var second = game.sfxi[1];
+        Assert.Equal(SoundState.Playing, second.State);
+        Assert.True(second.IsLooped);
+        Assert.Equal(SoundState.Stopped, game.sfxi[0].State);
+        game.lua.DoString("stopSound(b)");
+        Assert.Equal(SoundState.Stopped, second.State);
+        Assert.Equal("sound0 sound1 play stop ", game.lua["log"]);
     }
 }
