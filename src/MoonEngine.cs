@@ -87,14 +87,15 @@ namespace Moon_Engine_2D
             RegisterLuaFunction("MouseKey", this, "daMouseKeyState");
             RegisterLuaFunction("MousePos", this, "daMousePos");
             isloaded = true;
-            // Runs after all registrations so the script can call host functions at load time.
-            lua.DoFile("gamedata/engine"); // base
-            // Game.Initialize calls LoadContent, so GM:LoadContent and GM:OnLoad run here, before
-            // the 640x480 size below is applied.
-            base.Initialize();
+            // The 640x480 default is applied first, so a ScreenParam from the script stands.
             graphics.PreferredBackBufferHeight = 480;
             graphics.PreferredBackBufferWidth = 640;
             graphics.ApplyChanges();
+            // Runs after all registrations so the script can call host functions at load time.
+            lua.DoFile("gamedata/engine"); // base
+            lua.DoString("GM:Initialize();");
+            // Game.Initialize calls LoadContent, so GM:LoadContent and GM:OnLoad run here.
+            base.Initialize();
         }
 
         protected override void LoadContent()

@@ -31,7 +31,7 @@ public class GameTests
             for _, name in ipairs({'Initialize', 'LoadContent', 'OnLoad', 'Think', 'OnCls'}) do
               GM[name] = function(self) log = log .. name .. ' ' end
             end");
-        Assert.Equal("LoadContent OnLoad Think OnCls ", game.lua["log"]);
+        Assert.Equal("Initialize LoadContent OnLoad Think OnCls ", game.lua["log"]);
     }
 
     [Fact]
@@ -39,6 +39,23 @@ public class GameTests
     {
         using var game = Start("include('gamedata/extra') seen = fromExtra .. '!'", "fromExtra = 'extra ran'");
         Assert.Equal("extra ran!", game.lua["seen"]);
+    }
+
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void WindowTakesTheTitleAndSizeThatTheScriptSets(bool fullscreen)
+    {
+        using var game = Start(@"
+            function GM:OnSetWindowTitle() titled = true end
+            function GM:OnScreenParam(h, w) size = h .. 'x' .. w end
+            function GM:OnLoad() SetWindowTitle('Test title') ScreenParam(300, 400, " + (fullscreen ? "true" : "false") + ") end");
+        Assert.Equal("Test title", game.Window.Title);
+        Assert.Equal(true, game.lua["titled"]);
+        Assert.Equal("300x400", game.lua["size"]);
+        Assert.Equal(fullscreen, game.graphics.IsFullScreen);
+        Assert.Equal(300, game.GraphicsDevice.PresentationParameters.BackBufferHeight);
+        Assert.Equal(400, game.GraphicsDevice.PresentationParameters.BackBufferWidth);
     }
 
     [Fact]
