@@ -251,9 +251,8 @@ namespace Moon_Engine_2D
             bool x = false;
             foreach (Keys ak in Keyboard.GetState().GetPressedKeys())
             {
-                // Matches only when the Keys name equals the uppercased argument, e.g. "a" matches
-                // Keys.A.
-                if (ak.ToString() == daKey.ToUpper())
+                // Matches the Keys name in any case, e.g. "a" matches Keys.A and "space" Keys.Space.
+                if (string.Equals(ak.ToString(), daKey, StringComparison.OrdinalIgnoreCase))
                 {
                     x = true;
                     break;

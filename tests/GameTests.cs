@@ -1,5 +1,8 @@
 using System;
+using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
+using System.Threading.Tasks;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.Graphics;
@@ -11,6 +14,10 @@ using Xunit;
 
 public class GameTests
 {
+    // Games stay open until the run ends: MonoGame deletes a disposed game's GL context in the
+    // next game's Run loop, after the old window is gone, and Mesa crashes on it.
+    static readonly List<clsGame> games = new List<clsGame>();
+
     // Starts the game as Program.Main does, from a new working folder whose gamedata/engine is
     // the script, and runs one frame (Initialize, LoadContent, one Update and one Draw).
     static clsGame Start(string script, string extra = "")
@@ -20,6 +27,7 @@ public class GameTests
         File.WriteAllText("gamedata/engine", script);
         File.WriteAllText("gamedata/extra", extra);
         var game = new clsGame();
+        games.Add(game);
         game.RunOneFrame();
         return game;
     }
@@ -27,7 +35,7 @@ public class GameTests
     [Fact]
     public void StartRunsTheScriptAndItsHooksInOrder()
     {
-        using var game = Start(@"log = ''
+        var game = Start(@"log = ''
             for _, name in ipairs({'Initialize', 'LoadContent', 'OnLoad', 'Think', 'OnCls'}) do
               GM[name] = function(self) log = log .. name .. ' ' end
             end");
@@ -37,7 +45,7 @@ public class GameTests
     [Fact]
     public void IncludeRunsAnotherScriptFile()
     {
-        using var game = Start("include('gamedata/extra') seen = fromExtra .. '!'", "fromExtra = 'extra ran'");
+        var game = Start("include('gamedata/extra') seen = fromExtra .. '!'", "fromExtra = 'extra ran'");
         Assert.Equal("extra ran!", game.lua["seen"]);
     }
 
@@ -46,7 +54,7 @@ public class GameTests
     [InlineData(true)]
     public void WindowTakesTheTitleAndSizeThatTheScriptSets(bool fullscreen)
     {
-        using var game = Start(@"
+        var game = Start(@"
             function GM:OnSetWindowTitle() titled = true end
             function GM:OnScreenParam(h, w) size = h .. 'x' .. w end
             function GM:OnLoad() SetWindowTitle('Test title') ScreenParam(300, 400, " + (fullscreen ? "true" : "false") + ") end");
@@ -61,7 +69,7 @@ public class GameTests
     [Fact]
     public void SpritesDrawAndClearByTheIdsThatLoadSpriteGave()
     {
-        using var game = Start(@"log = ''
+        var game = Start(@"log = ''
             function GM:OnloadSprite(path) log = log .. path .. ' ' end
             function GM:OnDraw() log = log .. 'draw ' end
             function GM:OnDrawHUD() log = log .. 'hud ' end
@@ -84,7 +92,7 @@ public class GameTests
     [Fact]
     public void SoundsPlayLoopedAndStopByTheIdsThatLoadSoundGave()
     {
-        using var game = Start(@"log = ''
+        var game = Start(@"log = ''
             function GM:OnloadSound(path, id) log = log .. path .. id .. ' ' end
             function GM:OnPlaySound() log = log .. 'play ' end
             function GM:OnStopSound() log = log .. 'stop ' end
@@ -97,4 +105,29 @@ public class GameTests
         Assert.Equal(SoundState.Stopped, second.State);
         Assert.Equal("sound0 sound1 play stop ", game.lua["log"]);
     }
+
+    // As a user drives it: xdotool holds keys and the left button over the running window.
+    [Fact]
+    public void InputSeesHeldKeysButtonsAndThePointer()
+    {
+        var game = Start(@"SetWindowTitle('input test')
+            function GM:Think()
+              keys = KeyState('a') .. KeyState('space') .. KeyState('up')
+              buttons = MouseKey('left') .. MouseKey('middle')
+              local pos = MousePos() at = pos.X .. ',' .. pos.Y
+            end");
+        var user = Task.Run(() =>
+        {
+            Xdotool("search --sync --name \"input test\" mousemove --window %1 50 60 keydown a space Up mousedown 1 sleep 1");
+            game.Exit();
+        });
+        game.Run();
+        user.Wait();
+        Xdotool("keyup a space Up mouseup 1");
+        Assert.Equal("111", game.lua["keys"]);
+        Assert.Equal("10", game.lua["buttons"]);
+        Assert.Equal("50.0,60.0", game.lua["at"]);
+    }
+
+    static void Xdotool(string args) => Process.Start("xdotool", args).WaitForExit();
 }
