@@ -213,11 +213,8 @@ namespace Moon_Engine_2D
         }
         public void playSound(int sid, bool loop)
         {
-            // A false loop flag leaves the instance's existing looping setting unchanged.
-            if (loop == true)
-            {
-                sfxi[sid].IsLooped = true;
-            }
+            // The loop flag sets looping on each call, so a false flag turns it off again.
+            sfxi[sid].IsLooped = loop;
             sfxi[sid].Play();
             lua.DoString("GM:OnPlaySound();");
         }
@@ -237,7 +234,7 @@ namespace Moon_Engine_2D
             // Integer division: a 33-pixel-wide sprite gets origin X 16.
             origin.X = sprites[sid].Width / 2;
             origin.Y = sprites[sid].Height / 2;
-            lua.DoString("GM:OnSpriteRotate(" + theta.ToString() + ");");
+            lua.DoString("GM:OnSpriteRotate(" + theta.ToString(System.Globalization.CultureInfo.InvariantCulture) + ");");
             return origin;
         }
         public void luainclude(string path)

@@ -103,7 +103,9 @@ public class GameTests
         Assert.Equal(SoundState.Stopped, game.sfxi[0].State);
         game.lua.DoString("stopSound(b)");
         Assert.Equal(SoundState.Stopped, second.State);
-        Assert.Equal("sound0 sound1 play stop ", game.lua["log"]);
+        game.lua.DoString("playSound(b, false)");
+        Assert.False(second.IsLooped);
+        Assert.Equal("sound0 sound1 play stop play ", game.lua["log"]);
     }
 
     // As a user drives it: xdotool holds keys and the left button over the running window.
