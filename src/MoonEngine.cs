@@ -76,15 +76,15 @@ namespace Moon_Engine_2D
             RegisterLuaFunction("loadSound", this, "loadSound");
             RegisterLuaFunction("SetWindowTitle", this, "SetWindowTitle");
             RegisterLuaFunction("ScreenParam", this, "ScreenParam");
-            RegisterLuaFunction("Cls", this, "Clsmeh");
+            RegisterLuaFunction("Cls", this, "Cls");
             RegisterLuaFunction("drawSprite", this, "drawSprite");
             RegisterLuaFunction("drawHUD", this, "drawHUD");
             RegisterLuaFunction("playSound", this, "playSound");
             RegisterLuaFunction("stopSound", this, "stopSound");
             RegisterLuaFunction("include", this, "luainclude");
-            RegisterLuaFunction("KeyState", this, "daKeyState");
-            RegisterLuaFunction("MouseKey", this, "daMouseKeyState");
-            RegisterLuaFunction("MousePos", this, "daMousePos");
+            RegisterLuaFunction("KeyState", this, "KeyState");
+            RegisterLuaFunction("MouseKey", this, "MouseKeyState");
+            RegisterLuaFunction("MousePos", this, "MousePos");
             isloaded = true;
             // The 640x480 default is applied first, so a ScreenParam from the script stands.
             graphics.PreferredBackBufferHeight = 480;
@@ -156,11 +156,11 @@ namespace Moon_Engine_2D
 
             return sfx.Count - 1;
         }
-        public string SetWindowTitle(string ftw)
+        public string SetWindowTitle(string title)
         {
-            Window.Title = ftw.ToString();
+            Window.Title = title.ToString();
             lua.DoString("GM:OnSetWindowTitle();");
-            return ftw.ToString();
+            return title.ToString();
         }
         public void ScreenParam(int height, int width, bool fullscreen)
         {
@@ -185,7 +185,7 @@ namespace Moon_Engine_2D
             // Preferred sizes take effect only once ApplyChanges runs.
             graphics.ApplyChanges();
         }
-        public void Clsmeh()
+        public void Cls()
         {
             GraphicsDevice.Clear(Color.Black);
         }
@@ -242,20 +242,20 @@ namespace Moon_Engine_2D
             // The file runs on every call, so including it twice executes it twice.
             lua.DoFile(path);//Do the file, imitate require.
         }
-        public int daKeyState(string daKey)
+        public int KeyState(string keyName)
         {
-            bool x = false;
-            foreach (Keys ak in Keyboard.GetState().GetPressedKeys())
+            bool isDown = false;
+            foreach (Keys pressedKey in Keyboard.GetState().GetPressedKeys())
             {
                 // Matches the Keys name in any case, e.g. "a" matches Keys.A and "space" Keys.Space.
-                if (string.Equals(ak.ToString(), daKey, StringComparison.OrdinalIgnoreCase))
+                if (string.Equals(pressedKey.ToString(), keyName, StringComparison.OrdinalIgnoreCase))
                 {
-                    x = true;
+                    isDown = true;
                     break;
                 }
             }
             // Returns 1 or 0 rather than bool, so scripts get a number.
-            if (x == true)
+            if (isDown == true)
             {
                 return 1;
             }
@@ -263,7 +263,7 @@ namespace Moon_Engine_2D
                 return 0;
             }
         }
-        public int daMouseKeyState(string mKey)
+        public int MouseKeyState(string mKey)
         {
             // Case-insensitive; any name other than "left" or "right" yields 0.
             switch (mKey.ToLower())
@@ -290,7 +290,7 @@ namespace Moon_Engine_2D
             }
             return 0;
         }
-        public Vector2 daMousePos()
+        public Vector2 MousePos()
         {
             Vector2 mPos;
             var mouse = Mouse.GetState();
