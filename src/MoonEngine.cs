@@ -139,7 +139,7 @@ namespace Moon_Engine_2D
             sprites.Add(Content.Load<Texture2D>(path));
             // Passing GM as the first argument matches the colon-defined hook, where it arrives as
             // self.
-            lua.GetFunction("GM.OnloadSprite").Call(lua["GM"], path.ToString());
+            lua.GetFunction("GM.OnloadSprite").Call(lua["GM"], path);
 
             return sprites.Count - 1;
         }
@@ -152,15 +152,15 @@ namespace Moon_Engine_2D
             // sfxi stays index-aligned with sfx: each loaded sound gets exactly one reusable
             // instance at the same position.
             sfxi.Add(sfx[sfx.Count - 1].CreateInstance());
-            lua.GetFunction("GM.OnloadSound").Call(lua["GM"], path.ToString(), sfx.Count - 1);
+            lua.GetFunction("GM.OnloadSound").Call(lua["GM"], path, sfx.Count - 1);
 
             return sfx.Count - 1;
         }
         public string SetWindowTitle(string title)
         {
-            Window.Title = title.ToString();
+            Window.Title = title;
             lua.DoString("GM:OnSetWindowTitle();");
-            return title.ToString();
+            return title;
         }
         public void ScreenParam(int height, int width, bool fullscreen)
         {
@@ -226,10 +226,9 @@ namespace Moon_Engine_2D
         public Vector2 RotateSprite(float theta, int x, int y, int sid)
         {
             Vector2 origin = new Vector2(x, y);
-            float FUCK = MathHelper.TwoPi;
             // Wraps only the value handed to the hook, e.g. 7 becomes about 0.717. The drawn angle
             // uses the unwrapped theta.
-            theta = theta % FUCK;
+            theta = theta % MathHelper.TwoPi;
             // Integer division: a 33-pixel-wide sprite gets origin X 16.
             origin.X = sprites[sid].Width / 2;
             origin.Y = sprites[sid].Height / 2;
@@ -292,11 +291,9 @@ namespace Moon_Engine_2D
         }
         public Vector2 MousePos()
         {
-            Vector2 mPos;
             var mouse = Mouse.GetState();
             // Coordinates are relative to the game window's client area.
-            mPos = new Vector2(mouse.X, Mouse.GetState().Y);
-            return mPos;
+            return new Vector2(mouse.X, mouse.Y);
         }
 
     }
